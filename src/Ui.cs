@@ -462,8 +462,8 @@ class Wizard : Form {
 
     void Launch() {
         try {
-            // Uses the field text as typed. _path is null only when removing, where no launch is
-            // offered.
+            // Start wrote the folder it installed to back into the field. _path is null only when
+            // removing, where no launch is offered.
             string dir = _path != null ? _path.Text.Trim() : Meta.DefaultDir;
             Process.Start(new ProcessStartInfo(Path.Combine(dir, Meta.ExeName)) {
                 UseShellExecute = true, WorkingDirectory = dir
@@ -492,6 +492,8 @@ class Wizard : Form {
                 MessageBox.Show(this, "مسیر درست نیست.", Meta.Product);
                 return;
             }
+            // Launch reads the field, so it must hold the folder installed to.
+            _path.Text = dir;
         }
 
         // ShowWorking disables the main button, so Start cannot run twice.
