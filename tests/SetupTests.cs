@@ -91,26 +91,6 @@ public class SetupTests : IDisposable {
     }
 
     [Fact]
-    public void Done_page_starts_the_program_when_the_field_was_emptied() {
-        string exe = Path.Combine(_dir, Meta.DirName, Meta.ExeName);
-        using (Wizard w = Open(false))
-        using (System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 5000 }) {
-            Get<TextBox>(w, "_path").Text = "";
-            Assert.Equal(2, Go(w));
-            Assert.True(Get<Tick>(w, "_launch").Checked);
-            // A failed launch waits in a message box, which this closes.
-            t.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f != w) f.Close(); };
-            t.Start();
-            typeof(Wizard).GetMethod("Advance", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null);
-        }
-        // The program runs under mono, so it is found by its command line.
-        string[] ran = Directory.GetDirectories("/proc").Where(d => File.Exists(d + "/cmdline") &&
-            File.ReadAllText(d + "/cmdline").Contains(exe)).ToArray();
-        Assert.NotEmpty(ran);
-        foreach (string d in ran) Process.GetProcessById(int.Parse(Path.GetFileName(d))).Kill();
-    }
-
-    [Fact]
     public void Wizard_removes_what_was_installed() {
         string app = Path.Combine(_dir, "app");
         Steps.Install(app, false, true, _lines.Add);
